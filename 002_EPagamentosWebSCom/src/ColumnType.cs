@@ -1,0 +1,13 @@
+namespace EPagamentosWebSCom
+{
+    /// <summary>
+    /// Kinds of column value, named as the code uses them.
+    /// </summary>
+    public enum ColumnType
+    {
+        colString,
+        colValor,
+        colDateTime,
+        colDefValues
+    }
+}
