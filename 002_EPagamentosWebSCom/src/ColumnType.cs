@@ -5,7 +5,7 @@ namespace EPagamentosWebSCom
     /// </summary>
     public enum ColumnType
     {
-        colString,
+        _string,
         colValor,
         colDateTime,
         colDefValues
