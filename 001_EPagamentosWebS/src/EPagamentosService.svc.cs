@@ -451,6 +451,7 @@ namespace EPagamentosWebS
             try
             {
                 conn.Open();
+                ActDBNotificationTerminal(conn);
 
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = conn;
