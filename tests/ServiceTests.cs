@@ -48,7 +48,7 @@ namespace EPagamentosWebS.Tests
         /// <summary>
         /// Sends a notification encrypted as the gateway does; a wrong tag is sent when tamper is set.
         /// </summary>
-        private string Notify(string transactionID, string paymentStatus, string notificationID, bool tamper = false)
+        private string Notify(string transactionID, string paymentStatus, string notificationID, out string body, bool tamper = false)
         {
             string json = "{\"returnStatus\":{\"statusMsg\":\"Success\",\"statusCode\":\"000\"},\"paymentStatus\":\"" + paymentStatus +
                 "\",\"paymentMethod\":\"CARD\",\"transactionID\":\"" + transactionID + "\",\"amount\":{\"currency\":\"EUR\",\"value\":12.5}," +
@@ -69,22 +69,66 @@ namespace EPagamentosWebS.Tests
                 wc.Headers["Content-Type"] = "text/plain";
                 wc.Headers["X-Initialization-Vector"] = Convert.ToBase64String(iv);
                 wc.Headers["X-Authentication-Tag"] = Convert.ToBase64String(tag);
-                return wc.UploadString(baseUrl + "sgwcallback", Convert.ToBase64String(sealedData, 0, sealedData.Length - 16));
+                body = Convert.ToBase64String(sealedData, 0, sealedData.Length - 16);
+                return wc.UploadString(baseUrl + "sgwcallback", body);
             }
         }
 
         [Fact]
-        public void Sgwcallback_StoresTheNotificationAndMovesTheTransaction()
+        public void Sgwcallback_StoresTheNotificationAndMovesTheTransaction_AndAWrongTagNothing()
         {
             env.Exec("INSERT INTO ECU4_EPagamentos_Transactions (TransactionID, LastStatus, EstadoElsif) VALUES (@p0, 'Pending', '0')", "S2-PAID");
 
-            string ack = Notify("S2-PAID", "Success", "N-S2");
+            string tamperedBody;
+            Notify("S2-PAID", "Success", "N-TAMPERED", out tamperedBody, tamper: true);
+            Assert.Equal("Pending", env.Exec("SELECT LastStatus FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", "S2-PAID"));
+
+            string body;
+            string ack = Notify("S2-PAID", "Success", "N-S2", out body);
 
             Assert.Contains("\"notificationID\":\"N-S2\"", ack);
-            Assert.Equal(1, MainMod.drint(env.Exec("SELECT count(*) FROM ECU4_EPagamentos_Requests")));
-            Assert.Equal("Success", env.Exec("SELECT SIBS_PaymentStatus FROM ECU4_EPagamentos_CallbackNotifications WHERE SIBS_NotificationID=@p0", "N-S2"));
+            Assert.Equal(1, MainMod.drint(env.Exec("SELECT count(*) FROM ECU4_EPagamentos_Requests WHERE SIBS_body=@p0", body)));
+            Assert.Equal(0, MainMod.drint(env.Exec("SELECT count(*) FROM ECU4_EPagamentos_Requests WHERE SIBS_body=@p0", tamperedBody)));
+            Assert.Equal(0, MainMod.drint(env.Exec("SELECT count(*) FROM ECU4_EPagamentos_CallbackNotifications WHERE SIBS_NotificationID='N-TAMPERED'")));
+            Assert.Equal("Success", env.Exec("SELECT SIBS_PaymentStatus FROM ECU4_EPagamentos_CallbackNotifications WHERE SIBS_NotificationID='N-S2'"));
             Assert.Equal("Success", env.Exec("SELECT LastStatus FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", "S2-PAID"));
             Assert.Equal("1", env.Exec("SELECT EstadoElsif FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", "S2-PAID"));
+        }
+
+        [Fact]
+        public void Sgwchecktransaction_AnswersPagoForAPaidTransactionOnly()
+        {
+            env.Exec("INSERT INTO ECU4_EPagamentos_Transactions (TransactionID, LastStatus, EstadoElsif) VALUES (@p0, 'Pending', '0')", "S3-PAID");
+            string body;
+            Notify("S3-PAID", "Success", "N-S3", out body);
+
+            string paid = Get("sgwchecktransaction/S3-PAID/" + TestEnv.TerminalID);
+            string unknown = Get("sgwchecktransaction/S3-UNKNOWN/" + TestEnv.TerminalID);
+
+            Assert.Contains("\"pago\":true", paid);
+            Assert.Contains("\"valor\":12.5", paid);
+            Assert.Contains("\"pago\":false", unknown);
+        }
+
+        [Theory]
+        [InlineData("KEY-IFTP", "PAGO", "1")]
+        [InlineData("WRONG-KEY", "Pending", "0")]
+        public void IftpCallback_StoresAndMarksPaidOnlyWithTheAntiPhishingKey(string chave, string lastStatus, string estadoElsif)
+        {
+            string transactionID = "S4-" + chave;
+            env.Exec("DELETE FROM ECU4_EPagamentos_Configura");
+            env.Exec("INSERT INTO ECU4_EPagamentos_Configura (ChaveAntiFishing_IFTP) VALUES ('KEY-IFTP')");
+            env.Exec("INSERT INTO ECU4_EPagamentos_Transactions (TransactionID, LastStatus, EstadoElsif) VALUES (@p0, 'Pending', '0')", transactionID);
+
+            Get(string.Format("iftp_callback?chave={0}&idpedido={1}&referencia=123456789&valor=12,50&datahorapag=13-12-2026 10:00:00&estado=PAGO", chave, transactionID));
+
+            // The work goes on in a BackgroundWorker after the reply.
+            for (int i = 0; i < 50 && (string)env.Exec("SELECT LastStatus FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", transactionID) != lastStatus; i++) Thread.Sleep(100);
+            Thread.Sleep(1000);
+            Assert.Equal(lastStatus, env.Exec("SELECT LastStatus FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", transactionID));
+            Assert.Equal(estadoElsif, env.Exec("SELECT EstadoElsif FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", transactionID));
+            object valor = env.Exec("SELECT IFTP_Valor FROM ECU4_EPagamentos_CallbackNotifications WHERE IFTP_TransactionID=@p0", transactionID);
+            Assert.Equal(estadoElsif == "1" ? 12.5 : 0, MainMod._drdouble(valor));
         }
     }
 }

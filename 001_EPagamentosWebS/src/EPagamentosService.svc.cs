@@ -98,6 +98,7 @@ namespace EPagamentosWebS
 
                         if (existe_registo && m_ChaveAntiFishing.Equals(m_chave))
                        {
+                            EPagamentosService.ActDBNotificationTerminal(conn);
                             cmd.CommandText = "INSERT INTO [ECU4_EPagamentos_CallbackNotifications] (Provider, IFTP_Data,IFTP_Status,IFTP_TransactionID,IFTP_Valor,IFTP_Reference,IFTP_Chave) VALUES (@Provider, @IFTP_Data,@IFTP_Status,@IFTP_TransactionID,@IFTP_Valor,@IFTP_Reference,@IFTP_Chave)";
 
                             cmd.Parameters.Add("@Provider", SqlDbType.SmallInt).Value = 2;

@@ -316,7 +316,7 @@ namespace SqlServerStub
                     {
                         if (parameters != null)
                         {
-                            foreach (KeyValuePair<string, object> p in parameters) cmd.Parameters.AddWithValue(p.Key, p.Value);
+                            foreach (KeyValuePair<string, object> p in parameters) cmd.Parameters.AddWithValue(p.Key.ToLowerInvariant(), p.Value);
                         }
                         bool results = false;
                         using (SQLiteDataReader reader = cmd.ExecuteReader())
@@ -353,6 +353,8 @@ namespace SqlServerStub
                 }
                 sql = Regex.Replace(sql, @"\bgetdate\s*\(\s*\)", "datetime('now','localtime')", RegexOptions.IgnoreCase);
                 sql = Regex.Replace(sql, @"\bisnull\s*\(", "ifnull(", RegexOptions.IgnoreCase);
+                // Parameter names match without regard to case, as on SQL Server.
+                sql = Regex.Replace(sql, @"@\w+", m => m.Value.ToLowerInvariant());
                 return Regex.Replace(sql, @"\bint\s+identity\s*\(\s*\d+\s*,\s*\d+\s*\)(\s+not\s+null)?\s+primary\s+key", "integer primary key autoincrement", RegexOptions.IgnoreCase);
             }
 
