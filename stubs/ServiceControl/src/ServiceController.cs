@@ -1,7 +1,7 @@
 // Stand-in for the Windows service control manager, for machines that have none (Mono on
 // Linux): the members of System.ServiceProcess.ServiceController that the settings window
 // calls, driving the service's program through mono-service. The program of each service is
-// recorded, as `sc create` does on Windows, in ServiceControl.services beside this assembly:
+// recorded, as `sc create` does on Windows, in ServiceControl.services in the window's folder:
 // one line "service name=program", the program relative to that folder.
 using System.Diagnostics;
 using System.IO;
@@ -27,7 +27,7 @@ namespace System.ServiceProcess
         /// </summary>
         private string LockFile { get { return Path.Combine(Path.GetTempPath(), ServiceName + ".lock"); } }
 
-        private static string Folder { get { return Path.GetDirectoryName(typeof(ServiceController).Assembly.Location); } }
+        private static string Folder { get { return AppDomain.CurrentDomain.BaseDirectory; } }
 
         public void Refresh()
         {
