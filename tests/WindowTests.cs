@@ -212,7 +212,7 @@ namespace EPagamentosWebS.Tests
             Click("butAlterarTerm", dialog: f => { shownServer = f.Controls["txtServer"].Text; Fill("1003", "TERM1003")(f); });
 
             Assert.Equal(env.Server, shownServer);
-            Assert.Equal(1, list.Items.Count);
+            Assert.Single(list.Items);
             Assert.Equal("TERM1003", list.getColumnValue(0, "Database", false));
             Assert.Equal("pw-TERM1003", MainMod.BlowfishDecrypt(list.getColumnValue(0, "Password", false).ToString(), MainMod.benc));
             Assert.Equal("1003", list.Items[0].Name);
@@ -225,10 +225,10 @@ namespace EPagamentosWebS.Tests
             Field<eTabControl>("tabMain").SelectedIndex = 1;
             list.setSelectedItem(0);
             Click("butEliminarTerm", DialogResult.No);
-            Assert.Equal(1, list.Items.Count);
+            Assert.Single(list.Items);
 
             Click("butEliminarTerm", DialogResult.Yes);
-            Assert.Equal(0, list.Items.Count);
+            Assert.Empty(list.Items);
             Assert.Equal(2, messages.Count);
         }
 
