@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel.Web;
 using System.Text;
 using System.Threading;
@@ -24,10 +23,7 @@ namespace EPagamentosWebS.Tests
         public ServiceTests(TestEnv env)
         {
             this.env = env;
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = TestEnv.FreePort();
             host = EPagamentosWebService.OpenHost(env.SaveSettings(port, Convert.ToBase64String(Key)));
             baseUrl = string.Format("http://localhost:{0}/ECallBackService/", port);
         }

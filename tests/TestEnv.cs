@@ -2,6 +2,8 @@ using System;
 using System.Data.SqlClient;
 using System.Data.SQLite;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using EPagamentosWebSCom;
 using SqlServerStub;
 using Xunit;
@@ -36,6 +38,15 @@ namespace EPagamentosWebS.Tests
         }
 
         public string Server { get { return "127.0.0.1," + Sql.Port; } }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         public SqlConnection Open()
         {

@@ -28,7 +28,7 @@ namespace EPagamentosWebS.Tests
         public WindowTests(TestEnv env)
         {
             this.env = env;
-            port = 20000 + new Random().Next(20000);
+            port = TestEnv.FreePort();
             env.SaveSettings(port, "c2VjcmV0");
             form = new frmConfigura();
             form.Show();
