@@ -535,7 +535,7 @@ namespace SqlServerStub
             /// </summary>
             public void TypeInfo(Type t)
             {
-                if (t == typeof(short) || t == typeof(int) || t == typeof(long) || t == typeof(byte)) { Byte(0x26); Byte((byte)IntSize(t)); }
+                if (IsInteger(t)) { Byte(0x26); Byte((byte)IntSize(t)); }
                 else if (t == typeof(double) || t == typeof(float)) { Byte(0x6D); Byte(8); }
                 else if (t == typeof(decimal)) { Byte(0x6E); Byte(8); }
                 else if (t == typeof(DateTime)) { Byte(0x6F); Byte(8); }
@@ -544,47 +544,57 @@ namespace SqlServerStub
                 else { Byte(0xE7); UInt16(0xFFFF); Bytes(Collation); }
             }
 
+            private static bool IsInteger(Type t)
+            {
+                return t == typeof(short) || t == typeof(int) || t == typeof(long) || t == typeof(byte);
+            }
+
             private static int IntSize(Type t)
             {
                 return t == typeof(byte) ? 1 : t == typeof(short) ? 2 : t == typeof(int) ? 4 : 8;
             }
 
+            /// <summary>
+            /// nvarchar(max) and varbinary(max) go as PLP, the other types with a length byte.
+            /// </summary>
+            private static bool IsPlp(Type t)
+            {
+                return !(IsInteger(t) || t == typeof(double) || t == typeof(float) || t == typeof(decimal) || t == typeof(DateTime) || t == typeof(bool));
+            }
+
             public void Value(Type t, object v)
             {
-                bool isNull = v == DBNull.Value;
-                if (t == typeof(short) || t == typeof(int) || t == typeof(long) || t == typeof(byte))
+                if (v == DBNull.Value)
                 {
-                    if (isNull) { Byte(0); return; }
+                    if (IsPlp(t)) Bytes(BitConverter.GetBytes(ulong.MaxValue)); else Byte(0);
+                }
+                else if (IsInteger(t))
+                {
                     int size = IntSize(t);
                     Byte((byte)size);
                     Bytes(BitConverter.GetBytes(Convert.ToInt64(v)), size);
                 }
                 else if (t == typeof(double) || t == typeof(float))
                 {
-                    if (isNull) { Byte(0); return; }
                     Byte(8); Bytes(BitConverter.GetBytes(Convert.ToDouble(v)));
                 }
                 else if (t == typeof(decimal))
                 {
-                    if (isNull) { Byte(0); return; }
                     long money = (long)Math.Round((decimal)v * 10000m);
                     Byte(8); Int32((int)(money >> 32)); Int32((int)money);
                 }
                 else if (t == typeof(DateTime))
                 {
-                    if (isNull) { Byte(0); return; }
                     DateTime d = (DateTime)v;
                     Byte(8); Int32((d.Date - new DateTime(1900, 1, 1)).Days); Int32((int)Math.Round(d.TimeOfDay.TotalMilliseconds * 0.3));
                 }
                 else if (t == typeof(bool))
                 {
-                    if (isNull) { Byte(0); return; }
                     Byte(1); Byte((byte)((bool)v ? 1 : 0));
                 }
                 else
                 {
                     // PLP: total length, one chunk, terminator.
-                    if (isNull) { Bytes(BitConverter.GetBytes(ulong.MaxValue)); return; }
                     byte[] b = v is byte[] ? (byte[])v : Encoding.Unicode.GetBytes(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
                     Bytes(BitConverter.GetBytes((long)b.Length));
                     if (b.Length > 0) { Int32(b.Length); Bytes(b); }
