@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.ServiceModel.Web;
 using System.Text;
-using System.Threading;
 using EPagamentosWebSCom;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Modes;
@@ -42,6 +41,22 @@ namespace EPagamentosWebS.Tests
         }
 
         /// <summary>
+        /// The HTTP status a call answers with.
+        /// </summary>
+        private static HttpStatusCode StatusOf(Action call)
+        {
+            try
+            {
+                call();
+                return HttpStatusCode.OK;
+            }
+            catch (WebException ex)
+            {
+                return ((HttpWebResponse)ex.Response).StatusCode;
+            }
+        }
+
+        /// <summary>
         /// Sends a notification encrypted as the gateway does; a wrong tag is sent when tamper is set.
         /// </summary>
         private string Notify(string transactionID, string paymentStatus, string notificationID, out string body, bool tamper = false)
@@ -75,8 +90,8 @@ namespace EPagamentosWebS.Tests
         {
             env.Exec("INSERT INTO ECU4_EPagamentos_Transactions (TransactionID, LastStatus, EstadoElsif) VALUES (@p0, 'Pending', '0')", "S2-PAID");
 
-            string tamperedBody;
-            Notify("S2-PAID", "Success", "N-TAMPERED", out tamperedBody, tamper: true);
+            string tamperedBody = null;
+            Assert.Equal(HttpStatusCode.InternalServerError, StatusOf(() => Notify("S2-PAID", "Success", "N-TAMPERED", out tamperedBody, tamper: true)));
             Assert.Equal("Pending", env.Exec("SELECT LastStatus FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", "S2-PAID"));
 
             string body;
@@ -85,6 +100,7 @@ namespace EPagamentosWebS.Tests
             Assert.Contains("\"notificationID\":\"N-S2\"", ack);
             Assert.Equal(1, MainMod.drint(env.Exec("SELECT count(*) FROM ECU4_EPagamentos_Requests WHERE SIBS_body=@p0", body)));
             Assert.Equal(0, MainMod.drint(env.Exec("SELECT count(*) FROM ECU4_EPagamentos_Requests WHERE SIBS_body=@p0", tamperedBody)));
+            Assert.Equal(0, MainMod.drint(env.Exec("SELECT count(*) FROM ECU4_EPagamentos_Requests WHERE SIBS_secret IS NOT NULL")));
             Assert.Equal(0, MainMod.drint(env.Exec("SELECT count(*) FROM ECU4_EPagamentos_CallbackNotifications WHERE SIBS_NotificationID='N-TAMPERED'")));
             Assert.Equal("Success", env.Exec("SELECT SIBS_PaymentStatus FROM ECU4_EPagamentos_CallbackNotifications WHERE SIBS_NotificationID='N-S2'"));
             Assert.Equal("Success", env.Exec("SELECT LastStatus FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", "S2-PAID"));
@@ -96,6 +112,7 @@ namespace EPagamentosWebS.Tests
         {
             env.Exec("INSERT INTO ECU4_EPagamentos_Transactions (TransactionID, LastStatus, EstadoElsif) VALUES (@p0, 'Pending', '0')", "S3-PAID");
             string body;
+            Notify("S3-PAID", "Pending", "N-S3-PENDING", out body);
             Notify("S3-PAID", "Success", "N-S3", out body);
 
             string paid = Get("sgwchecktransaction/S3-PAID/" + TestEnv.TerminalID);
@@ -107,20 +124,20 @@ namespace EPagamentosWebS.Tests
         }
 
         [Theory]
-        [InlineData("KEY-IFTP", "PAGO", "1")]
-        [InlineData("WRONG-KEY", "Pending", "0")]
-        public void IftpCallback_StoresAndMarksPaidOnlyWithTheAntiPhishingKey(string chave, string lastStatus, string estadoElsif)
+        [InlineData("KEY-IFTP", "KEY-IFTP", HttpStatusCode.OK, "PAGO", "1")]
+        [InlineData("KEY-IFTP", "WRONG-KEY", HttpStatusCode.InternalServerError, "Pending", "0")]
+        [InlineData(null, "", HttpStatusCode.InternalServerError, "Pending", "0")]
+        public void IftpCallback_StoresAndMarksPaidOnlyWithTheAntiPhishingKey(string storedKey, string chave, HttpStatusCode status, string lastStatus, string estadoElsif)
         {
             string transactionID = "S4-" + chave;
+            using (System.Data.SqlClient.SqlConnection conn = env.Open()) EPagamentosService.ActDBNotificationTerminal(conn);
             env.Exec("DELETE FROM ECU4_EPagamentos_Configura");
-            env.Exec("INSERT INTO ECU4_EPagamentos_Configura (ChaveAntiFishing_IFTP) VALUES ('KEY-IFTP')");
+            if (storedKey != null) env.Exec("INSERT INTO ECU4_EPagamentos_Configura (ChaveAntiFishing_IFTP) VALUES (@p0)", storedKey);
             env.Exec("INSERT INTO ECU4_EPagamentos_Transactions (TransactionID, LastStatus, EstadoElsif) VALUES (@p0, 'Pending', '0')", transactionID);
 
-            Get(string.Format("iftp_callback?chave={0}&idpedido={1}&referencia=123456789&valor=12,50&datahorapag=13-12-2026 10:00:00&estado=PAGO", chave, transactionID));
-
-            // The work goes on in a BackgroundWorker after the reply.
-            for (int i = 0; i < 50 && (string)env.Exec("SELECT LastStatus FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", transactionID) != lastStatus; i++) Thread.Sleep(100);
-            Thread.Sleep(1000);
+            // The reply comes when the work is done, with its outcome; the second call waits for its own work.
+            for (int i = 0; i < 2; i++)
+                Assert.Equal(status, StatusOf(() => Get(string.Format("iftp_callback?chave={0}&idpedido={1}&referencia=123456789&valor=12,50&datahorapag=13-12-2026 10:00:00&estado=PAGO", chave, transactionID))));
             Assert.Equal(lastStatus, env.Exec("SELECT LastStatus FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", transactionID));
             Assert.Equal(estadoElsif, env.Exec("SELECT EstadoElsif FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", transactionID));
             object valor = env.Exec("SELECT IFTP_Valor FROM ECU4_EPagamentos_CallbackNotifications WHERE IFTP_TransactionID=@p0", transactionID);

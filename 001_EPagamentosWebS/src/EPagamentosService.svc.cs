@@ -84,6 +84,7 @@ namespace EPagamentosWebS
                         drt.Close();
 
                         cmd.Parameters.Clear();
+                        m_ChaveAntiFishing = "";
                         cmd.CommandText = "Select ChaveAntiFishing_IFTP from ECU4_EPagamentos_Configura ";
                         try
                         {
@@ -96,7 +97,7 @@ namespace EPagamentosWebS
                         }
                         catch (Exception) { }
 
-                        if (existe_registo && m_ChaveAntiFishing.Equals(m_chave))
+                        if (existe_registo && m_ChaveAntiFishing.Length > 0 && m_ChaveAntiFishing.Equals(m_chave))
                        {
                             EPagamentosService.ActDBNotificationTerminal(conn);
                             cmd.CommandText = "INSERT INTO [ECU4_EPagamentos_CallbackNotifications] (Provider, IFTP_Data,IFTP_Status,IFTP_TransactionID,IFTP_Valor,IFTP_Reference,IFTP_Chave) VALUES (@Provider, @IFTP_Data,@IFTP_Status,@IFTP_TransactionID,@IFTP_Valor,@IFTP_Reference,@IFTP_Chave)";
@@ -245,9 +246,11 @@ namespace EPagamentosWebS
     }
 
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
     public class EPagamentosService : IEPagamentosService
     {
         WebOperationContext m_web_operation_ctx;
+        System.Threading.ManualResetEvent m_worker_done = new System.Threading.ManualResetEvent(false);
 
         //----------------------------------------------------------------------------------------------
         // chamada dada pela IFTHENPAY após envio do e-mail (tb pode se activada na página do terminal)  
@@ -273,7 +276,7 @@ namespace EPagamentosWebS
                    );
 
                 backgroud_worker.RunWorkerAsync();
-               
+                m_worker_done.WaitOne();
         }
 
         //----------------------------------------------------------
@@ -285,6 +288,11 @@ namespace EPagamentosWebS
              {
                  m_web_operation_ctx.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.OK;
              }
+             else
+             {
+                 m_web_operation_ctx.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.InternalServerError;
+             }
+             m_worker_done.Set();
 
         }
 
@@ -309,6 +317,7 @@ namespace EPagamentosWebS
             try
             {
                 conn.Open();
+                ActDBNotificationTerminal(conn);
 
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = conn;
@@ -319,7 +328,7 @@ namespace EPagamentosWebS
                 cmd.Parameters.AddWithValue("@trans_id", transaction_id);
 
                 SqlDataReader dr = cmd.ExecuteReader();
-                if (dr.Read())
+                while (!ret.pago && dr.Read())
                 {
                     string paymentStatus = dr["SIBS_PaymentStatus"].ToString();
                     string paymentStatusCode = dr["SIBS_ReturnStatusCode"].ToString();
@@ -348,6 +357,10 @@ namespace EPagamentosWebS
             {
                 MainMod.WriteEventLog(ex, MainMod.EventLogAppKey,
                         "SIBSGatewayService.sgwchecktransaction", "sgwchecktransaction",EventLogEntryType.Error);
+                error_code = System.Net.HttpStatusCode.InternalServerError;
+                WebOperationContext.Current.OutgoingResponse.StatusCode = error_code;
+                ret.statusCode = error_code.ToString();
+                ret.statusMsg = ex.Message;
             }
             finally
             {
@@ -423,6 +436,10 @@ namespace EPagamentosWebS
             {
                 MainMod.WriteEventLog(ex, MainMod.EventLogAppKey,
                         "sgwcallback", "sgwcallback", EventLogEntryType.Error);
+                WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.InternalServerError;
+                ret.statusCode = "500";
+                ret.statusMsg = ex.Message;
+                return ret;
             }
 
             WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.OK;
@@ -459,7 +476,7 @@ namespace EPagamentosWebS
                 cmd.CommandText = "INSERT INTO ECU4_EPagamentos_Requests (SIBS_data, SIBS_secret, SIBS_ip, SIBS_tag, SIBS_nonce, SIBS_body) VALUES (getdate(), @SIBS_secret, @SIBS_ip, @SIBS_tag, @SIBS_nonce, @SIBS_body)  ";
                 
                 cmd.Parameters.Add("@SIBS_ip", SqlDbType.VarChar, 40).Value = ip;
-                cmd.Parameters.Add("@SIBS_secret", SqlDbType.Text).Value = secret;
+                cmd.Parameters.Add("@SIBS_secret", SqlDbType.Text).Value = DBNull.Value;
                 cmd.Parameters.Add("@SIBS_nonce", SqlDbType.Text).Value = nonce;
                 cmd.Parameters.Add("@SIBS_tag", SqlDbType.Text).Value = tag;
                 cmd.Parameters.Add("@SIBS_body", SqlDbType.Text).Value = body;            
@@ -640,6 +657,7 @@ namespace EPagamentosWebS
                 MainMod.WriteEventLog(ex, MainMod.EventLogAppKey,
                         "EPagamentosService.UpdateLastStatus", "", EventLogEntryType.Error);
                 ret = 0;
+                throw;
             }
             return ret;
         }
