@@ -184,9 +184,11 @@ namespace EPagamentosWebSCom
             {
                 throw ex;
             }
-
-            sqLiteConn.Close();
-            sqLiteConn.Dispose();
+            finally
+            {
+                sqLiteConn.Close();
+                sqLiteConn.Dispose();
+            }
 
         }
 
@@ -203,6 +205,7 @@ namespace EPagamentosWebSCom
             mPassaConfig = false;
 
             SQLiteConnection sqLiteConn;
+            SQLiteDataReader dr = null;
             sqLiteConn = new SQLiteConnection(mConnectionString);
             try
             {
@@ -211,7 +214,7 @@ namespace EPagamentosWebSCom
                 SQLiteCommand sqlComm = new SQLiteCommand();
                 sqlComm.Connection = sqLiteConn;
                 sqlComm.CommandText = "Select * from Configura";
-                SQLiteDataReader dr = sqlComm.ExecuteReader();
+                dr = sqlComm.ExecuteReader();
                 // Only the first row is read; any extra rows are ignored.
                 if (dr.Read())
                 {
@@ -269,9 +272,12 @@ namespace EPagamentosWebSCom
             {
                 throw ex;
             }
-
-            sqLiteConn.Close();
-            sqLiteConn.Dispose();
+            finally
+            {
+                if (dr != null) dr.Close();
+                sqLiteConn.Close();
+                sqLiteConn.Dispose();
+            }
         }
 
         /// <summary>
