@@ -58,13 +58,13 @@ namespace EPagamentosWebS
 
            // obter configuração de ligação dos possíveis servidores:
            var cfg = new ServiceConfig();
-           foreach (var attribute in cfg.Terminais)
+           foreach (var terminal in cfg.Terminais)
            {
-               if (attribute != null)
+               if (terminal != null)
                {
                    SqlConnection conn = new SqlConnection();
 
-                    conn.ConnectionString = MainMod.ConnStrManual(attribute.Server, attribute.Database, attribute.Login, attribute.Password);
+                    conn.ConnectionString = MainMod.ConnStrManual(terminal.Server, terminal.Database, terminal.Login, terminal.Password);
 
                    try
                    {
@@ -263,19 +263,19 @@ namespace EPagamentosWebS
                              )
         {
             m_web_operation_ctx = WebOperationContext.Current;
-            chave = chave == null ? chave = "" : chave;
-            idpedido = idpedido == null ? idpedido = "" : idpedido;
-            referencia = referencia == null ? referencia = "" : referencia;
-            valor = valor == null ? valor = "" : valor;
-            datahorapag = datahorapag == null ? datahorapag = "" : datahorapag;
-            estado = estado == null ? estado = "" : estado; 
+            chave = chave == null ? "" : chave;
+            idpedido = idpedido == null ? "" : idpedido;
+            referencia = referencia == null ? "" : referencia;
+            valor = valor == null ? "" : valor;
+            datahorapag = datahorapag == null ? "" : datahorapag;
+            estado = estado == null ? "" : estado; 
 
-            cGetConnectionString_IFTP backgroud_worker = new cGetConnectionString_IFTP(idpedido,chave, referencia, valor, datahorapag, estado);
-                backgroud_worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
+            cGetConnectionString_IFTP background_worker = new cGetConnectionString_IFTP(idpedido,chave, referencia, valor, datahorapag, estado);
+                background_worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
                        this.Cs_RunWorkerCompleted
                    );
 
-                backgroud_worker.RunWorkerAsync();
+                background_worker.RunWorkerAsync();
                 m_worker_done.WaitOne();
         }
 
@@ -303,14 +303,12 @@ namespace EPagamentosWebS
                                                           string terminal_id)
         {
             System.Net.HttpStatusCode error_code = System.Net.HttpStatusCode.OK;
-            string exceptionmsg = "";
             SGWCheckTransactionRET ret = new SGWCheckTransactionRET();
             WebOperationContext.Current.OutgoingResponse.StatusCode = error_code;
             ret.statusCode = error_code.ToString();
-            ret.statusMsg = exceptionmsg;
+            ret.statusMsg = "";
             ret.pago = false;
 
-            var cfg = new ServiceConfig();
             SqlConnection conn = new SqlConnection();
             conn.ConnectionString = GetTerminalConnString(terminal_id);
 
@@ -410,9 +408,9 @@ namespace EPagamentosWebS
                     datacallback = datacallback.Replace("\0", "");//Remove Special char
 
                     //Deserializing the JSON that came on the callback
-                    DataContractJsonSerializer deseralizer = new DataContractJsonSerializer(typeof(SGWNotification));
+                    DataContractJsonSerializer deserializer = new DataContractJsonSerializer(typeof(SGWNotification));
                     MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(datacallback));
-                    SGWNotification not = (SGWNotification)deseralizer.ReadObject(ms);
+                    SGWNotification not = (SGWNotification)deserializer.ReadObject(ms);
                     
                     if (not != null)
                     {
@@ -461,7 +459,6 @@ namespace EPagamentosWebS
                                  string body)
         {
             Boolean ret = false;
-            var cfg = new ServiceConfig();
 
             SqlConnection conn = new SqlConnection();
             conn.ConnectionString = GetTerminalConnString(not.merchant.terminalId.ToString());
@@ -510,10 +507,10 @@ namespace EPagamentosWebS
             string connstr = "";
             var cfg = new ServiceConfig();
 
-            var attribute = cfg.Terminais.Find(x => x.TerminalID.Equals(terminalID));
-            if (attribute != null)
+            var terminal = cfg.Terminais.Find(x => x.TerminalID.Equals(terminalID));
+            if (terminal != null)
             {
-                connstr = MainMod.ConnStrManual(attribute.Server, attribute.Database, attribute.Login, attribute.Password);
+                connstr = MainMod.ConnStrManual(terminal.Server, terminal.Database, terminal.Login, terminal.Password);
             }
 
 
@@ -570,8 +567,6 @@ namespace EPagamentosWebS
            
             SqlTransaction sqlTransaction = null;
           
-            var cfg = new ServiceConfig();
-             
             // obter configuração de ligação dos possíveis servidores:           
 
             SqlConnection conn = new SqlConnection();
@@ -640,15 +635,15 @@ namespace EPagamentosWebS
             int ret = 0;
             try
             {
-                SqlCommand wcmdx = new SqlCommand();
-                wcmdx.Connection = conn;
-                wcmdx.CommandText = "UPDATE ECU4_EPagamentos_Transactions set LastStatus=@laststatus, EstadoElsif=@estadoelsif WHERE TransactionID=@transactionID and isnull(EstadoElsif,'')<>'1' and LastStatus<>@laststatus ";
+                SqlCommand cmd = new SqlCommand();
+                cmd.Connection = conn;
+                cmd.CommandText = "UPDATE ECU4_EPagamentos_Transactions set LastStatus=@laststatus, EstadoElsif=@estadoelsif WHERE TransactionID=@transactionID and isnull(EstadoElsif,'')<>'1' and LastStatus<>@laststatus ";
 
-                wcmdx.Parameters.Add("@laststatus", SqlDbType.VarChar, 20).Value = status;
-                wcmdx.Parameters.Add("@estadoelsif", SqlDbType.VarChar, 1).Value = MainMod.Converte_LastStatus2ELSIF(status);
-                wcmdx.Parameters.Add("@transactionID", SqlDbType.VarChar, 50).Value = transactionID;
-                wcmdx.Transaction = trans;
-                wcmdx.ExecuteNonQuery();
+                cmd.Parameters.Add("@laststatus", SqlDbType.VarChar, 20).Value = status;
+                cmd.Parameters.Add("@estadoelsif", SqlDbType.VarChar, 1).Value = MainMod.Converte_LastStatus2ELSIF(status);
+                cmd.Parameters.Add("@transactionID", SqlDbType.VarChar, 50).Value = transactionID;
+                cmd.Transaction = trans;
+                cmd.ExecuteNonQuery();
 
                 ret = 1;
             }
