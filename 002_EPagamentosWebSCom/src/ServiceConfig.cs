@@ -116,13 +116,13 @@ namespace EPagamentosWebSCom
                 sqlComm.Connection = sqLiteConn;
 
                 sqlComm.CommandText = "Select Count(NumRegisto) as Contagem from Configura";
-                int tt = MainMod.drint(sqlComm.ExecuteScalar());
+                int rowCount = MainMod.drint(sqlComm.ExecuteScalar());
 
                 System.Text.StringBuilder sqlsb = new System.Text.StringBuilder();
 
                 // Configura is expected to hold at most one row; with no row an insert is built,
                 // otherwise the update has no WHERE and rewrites every row.
-                if (tt == 0)
+                if (rowCount == 0)
                 {
 
                     sqlsb.AppendLine("Insert Into Configura (");
@@ -252,7 +252,6 @@ namespace EPagamentosWebSCom
                         ct.Password = MainMod.BlowfishDecrypt(dr["Password"].ToString(), MainMod.benc);
                     }
                     ct.Database = dr["Database"].ToString();
-                    ct.Server = dr["Server"].ToString();
                     mListaTerminais.Add(ct);
                 }
                 dr.Close();
@@ -349,11 +348,11 @@ namespace EPagamentosWebSCom
 
             try
             {
-                SQLiteCommand sqlComm1 = new SQLiteCommand();
-                sqlComm1.Connection = conn;
-                sqlComm1.CommandText = command;
-                sqlComm1.ExecuteNonQuery();
-                sqlComm1.Dispose();
+                SQLiteCommand sqlComm = new SQLiteCommand();
+                sqlComm.Connection = conn;
+                sqlComm.CommandText = command;
+                sqlComm.ExecuteNonQuery();
+                sqlComm.Dispose();
             }
             catch (System.Exception)
             {
