@@ -71,8 +71,8 @@ namespace EPagamentosWebSSCM {
             eselSSLCert.Lista = MainMod.getListaCertificados(StoreName.My, StoreLocation.LocalMachine);
 
             //Carregar informação do serviço
-            EPagamentosWebS.EPagamentosService o = new EPagamentosWebS.EPagamentosService();
-            this.Text = string.Format("Configuração Pagamentos Eletrónicos - Webservice (v{0})", o.ServiceVersion());
+            EPagamentosWebS.EPagamentosService service = new EPagamentosWebS.EPagamentosService();
+            this.Text = string.Format("Configuração Pagamentos Eletrónicos - Webservice (v{0})", service.ServiceVersion());
 
             txtServer.Text = conf.Server;
             txtLogin.Text = conf.Login;
@@ -341,11 +341,11 @@ namespace EPagamentosWebSSCM {
             // KeyPreview is on, so the form sees these keys first. Enter moves to the next control
             // and Esc to the previous one, and Handled keeps the key from reaching the focused
             // control.
-            if (e.KeyChar == (char)13) {
+            if (e.KeyChar == (char)Keys.Enter) {
                 this.SelectNextControl(this.ActiveControl, true, true, true, true);
                 e.Handled = true;
             }
-            else if (e.KeyChar == (char)27) {
+            else if (e.KeyChar == (char)Keys.Escape) {
                 this.SelectNextControl(this.ActiveControl, false, true, true, true);
                 e.Handled = true;
             }
