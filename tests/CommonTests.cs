@@ -19,7 +19,7 @@ namespace EPagamentosWebS.Tests
         public void ServiceConfig_SavesAndReloadsTheSettingsAndTerminals()
         {
             ServiceConfig cfg = env.SaveSettings(8123, "c2VjcmV0");
-            cfg.Terminais.Add(new ConfigTerminal { TerminalID = "3003", Server = "db3", Login = "sa", Password = "", Database = "T3" });
+            cfg.Terminais.Add(new ConfigTerminal { TerminalID = "3003", Server = "db3", Login = "sa", Password = "", Database = "TERM3003" });
             cfg.SaveConfig();
 
             ServiceConfig loaded = new ServiceConfig();

@@ -88,35 +88,35 @@ namespace EPagamentosWebS.Tests
         [Fact]
         public void Sgwcallback_StoresTheNotificationAndMovesTheTransaction_AndAWrongTagNothing()
         {
-            env.Exec("INSERT INTO ECU4_EPagamentos_Transactions (TransactionID, LastStatus, EstadoElsif) VALUES (@p0, 'Pending', '0')", "S2-PAID");
+            env.Exec("INSERT INTO ECU4_EPagamentos_Transactions (TransactionID, LastStatus, EstadoElsif) VALUES (@p0, 'Pending', '0')", "CALLBACK-PAID");
 
             string tamperedBody = null;
-            Assert.Equal(HttpStatusCode.InternalServerError, StatusOf(() => Notify("S2-PAID", "Success", "N-TAMPERED", out tamperedBody, tamper: true)));
-            Assert.Equal("Pending", env.Exec("SELECT LastStatus FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", "S2-PAID"));
+            Assert.Equal(HttpStatusCode.InternalServerError, StatusOf(() => Notify("CALLBACK-PAID", "Success", "N-TAMPERED", out tamperedBody, tamper: true)));
+            Assert.Equal("Pending", env.Exec("SELECT LastStatus FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", "CALLBACK-PAID"));
 
             string body;
-            string ack = Notify("S2-PAID", "Success", "N-S2", out body);
+            string ack = Notify("CALLBACK-PAID", "Success", "N-CALLBACK", out body);
 
-            Assert.Contains("\"notificationID\":\"N-S2\"", ack);
+            Assert.Contains("\"notificationID\":\"N-CALLBACK\"", ack);
             Assert.Equal(1, MainMod.drint(env.Exec("SELECT count(*) FROM ECU4_EPagamentos_Requests WHERE SIBS_body=@p0", body)));
             Assert.Equal(0, MainMod.drint(env.Exec("SELECT count(*) FROM ECU4_EPagamentos_Requests WHERE SIBS_body=@p0", tamperedBody)));
             Assert.Equal(0, MainMod.drint(env.Exec("SELECT count(*) FROM ECU4_EPagamentos_Requests WHERE SIBS_secret IS NOT NULL")));
             Assert.Equal(0, MainMod.drint(env.Exec("SELECT count(*) FROM ECU4_EPagamentos_CallbackNotifications WHERE SIBS_NotificationID='N-TAMPERED'")));
-            Assert.Equal("Success", env.Exec("SELECT SIBS_PaymentStatus FROM ECU4_EPagamentos_CallbackNotifications WHERE SIBS_NotificationID='N-S2'"));
-            Assert.Equal("Success", env.Exec("SELECT LastStatus FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", "S2-PAID"));
-            Assert.Equal("1", env.Exec("SELECT EstadoElsif FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", "S2-PAID"));
+            Assert.Equal("Success", env.Exec("SELECT SIBS_PaymentStatus FROM ECU4_EPagamentos_CallbackNotifications WHERE SIBS_NotificationID='N-CALLBACK'"));
+            Assert.Equal("Success", env.Exec("SELECT LastStatus FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", "CALLBACK-PAID"));
+            Assert.Equal("1", env.Exec("SELECT EstadoElsif FROM ECU4_EPagamentos_Transactions WHERE TransactionID=@p0", "CALLBACK-PAID"));
         }
 
         [Fact]
         public void Sgwchecktransaction_AnswersPagoForAPaidTransactionOnly()
         {
-            env.Exec("INSERT INTO ECU4_EPagamentos_Transactions (TransactionID, LastStatus, EstadoElsif) VALUES (@p0, 'Pending', '0')", "S3-PAID");
+            env.Exec("INSERT INTO ECU4_EPagamentos_Transactions (TransactionID, LastStatus, EstadoElsif) VALUES (@p0, 'Pending', '0')", "CHECK-PAID");
             string body;
-            Notify("S3-PAID", "Pending", "N-S3-PENDING", out body);
-            Notify("S3-PAID", "Success", "N-S3", out body);
+            Notify("CHECK-PAID", "Pending", "N-CHECK-PENDING", out body);
+            Notify("CHECK-PAID", "Success", "N-CHECK", out body);
 
-            string paid = Get("sgwchecktransaction/S3-PAID/" + TestEnv.TerminalID);
-            string unknown = Get("sgwchecktransaction/S3-UNKNOWN/" + TestEnv.TerminalID);
+            string paid = Get("sgwchecktransaction/CHECK-PAID/" + TestEnv.TerminalID);
+            string unknown = Get("sgwchecktransaction/CHECK-UNKNOWN/" + TestEnv.TerminalID);
 
             Assert.Contains("\"pago\":true", paid);
             Assert.Contains("\"valor\":12.5", paid);
@@ -129,7 +129,7 @@ namespace EPagamentosWebS.Tests
         [InlineData(null, "", HttpStatusCode.InternalServerError, "Pending", "0")]
         public void IftpCallback_StoresAndMarksPaidOnlyWithTheAntiPhishingKey(string storedKey, string chave, HttpStatusCode status, string lastStatus, string estadoElsif)
         {
-            string transactionID = "S4-" + chave;
+            string transactionID = "IFTP-" + chave;
             using (System.Data.SqlClient.SqlConnection conn = env.Open()) EPagamentosService.ActDBNotificationTerminal(conn);
             env.Exec("DELETE FROM ECU4_EPagamentos_Configura");
             if (storedKey != null) env.Exec("INSERT INTO ECU4_EPagamentos_Configura (ChaveAntiFishing_IFTP) VALUES (@p0)", storedKey);
