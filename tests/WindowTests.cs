@@ -106,9 +106,9 @@ namespace EPagamentosWebS.Tests
 
             MethodInfo keyPress = typeof(frmConfigura).GetMethod("frmConfigura_KeyPress", BindingFlags.NonPublic | BindingFlags.Instance);
             Field<TextBox>("txtHostName").Focus();
-            keyPress.Invoke(form, new object[] { form, new KeyPressEventArgs((char)13) });
+            keyPress.Invoke(form, new object[] { form, new KeyPressEventArgs((char)Keys.Enter) });
             Assert.Same(Field<NumericUpDown>("eintServerPort"), form.ActiveControl);
-            keyPress.Invoke(form, new object[] { form, new KeyPressEventArgs((char)27) });
+            keyPress.Invoke(form, new object[] { form, new KeyPressEventArgs((char)Keys.Escape) });
             Assert.Same(Field<TextBox>("txtHostName"), form.ActiveControl);
 
             Field<eTabControl>("tabMain").SelectedIndex = 1;
